@@ -13,8 +13,11 @@ public sealed class SetupHelperTests : IDisposable {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
     private const string VrBackup = ".ShenmueVR-installer-backup";
     private static readonly Type Helper = Assembly.Load("SetupHelper").GetType("SetupHelper", true);
+    private static readonly FieldInfo LogPath = Helper.GetField("_logPath", Private);
     private static readonly byte[] Stock = Enumerable.Range(0, 40).Select(i => (byte)i).ToArray();
-    private static readonly byte[] Widescreen = Stock.Select((b, i) => i >= 4 && i < 7 ? (byte)0x90 : i == 20 ? (byte)0xEB : i == 21 ? (byte)0xFE : b).ToArray();
+    // The stock bytes with the two patch runs of MakeSpec in place: 90 90 90 at 4 and EB FE at 20.
+    private static readonly byte[] Widescreen = Stock.Take(4).Concat(new byte[] {0x90, 0x90, 0x90}).Concat(Stock.Skip(7).Take(13))
+        .Concat(new byte[] {0xEB, 0xFE}).Concat(Stock.Skip(22)).ToArray();
 
     private readonly string _root = Directory.CreateTempSubdirectory("setuphelper-").FullName;
     private readonly string _log, _game, _payload, _state, _exe;
@@ -25,12 +28,14 @@ public sealed class SetupHelperTests : IDisposable {
         _payload = Directory.CreateDirectory(Path.Combine(_root, "payload")).FullName;
         _state = Path.Combine(_root, "state");
         _exe = Path.Combine(_game, "Game.exe");
-        Helper.GetField("_logPath", Private).SetValue(null, "");
+        LogPath.SetValue(null, "");
     }
 
     public void Dispose() { Directory.Delete(_root, true); }
 
-    private static string HashOf(string path) { return Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))); }
+    private static string Hash(byte[] data) { return Convert.ToHexString(SHA256.HashData(data)); }
+
+    private static string HashOf(string path) { return Hash(File.ReadAllBytes(path)); }
 
     private static string Write(string directory, string name, string text) {
         string path = Path.Combine(directory, name);
@@ -44,7 +49,7 @@ public sealed class SetupHelperTests : IDisposable {
     private int RunMain(params string[] args) { return (int)Helper.Assembly.EntryPoint.Invoke(null, new object[] {args}); }
 
     private void Call(string method, params object[] args) {
-        Helper.GetField("_logPath", Private).SetValue(null, _log);
+        LogPath.SetValue(null, _log);
         try {
             Helper.GetMethod(method, Private).Invoke(null, args);
         } catch (TargetInvocationException ex) {
@@ -64,7 +69,7 @@ public sealed class SetupHelperTests : IDisposable {
         patches.SetValue(Activator.CreateInstance(patchType, Private, null, new object[] {20L, "14 15", "EB FE"}, null), 1);
         return Activator.CreateInstance(Helper.GetNestedType("GameSpec", Private), Private, null, new object[] {
             "sm1", "Made game", "Game.exe", "Game",
-            Convert.ToHexString(SHA256.HashData(Stock)), Convert.ToHexString(SHA256.HashData(Widescreen)), payload, patches}, null);
+            Hash(Stock), Hash(Widescreen), payload, patches}, null);
     }
 
     [Fact]
