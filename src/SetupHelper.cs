@@ -155,7 +155,7 @@ internal static class SetupHelper {
         // Files owned by the VR installer are removed before the older known files are swept and
         // before the payload is copied, so a payload file with the same name is written after the
         // old copy is deleted and not removed afterwards.
-        bool switchedFromScratch = RemoveInstalledVrPayload(spec, gameDir);
+        bool switchedFromVr = RemoveInstalledVrPayload(spec, gameDir);
         RemoveKnownLegacyVrPayload(gameDir);
         // Only the stock executable is patched. A hash equal to WidescreenExeHash means the patch
         // is already present, and patching again would fail the signature check because the
@@ -189,7 +189,7 @@ internal static class SetupHelper {
             foreach (KeyValuePair<string, string> pair in spec.PayloadFiles)
                 writer.WriteLine("Installed." + pair.Key + "=" + pair.Value);
         }
-        Log(switchedFromScratch ? spec.DisplayName + " switched from ShenmueVR to the standalone flatscreen fix." :
+        Log(switchedFromVr ? spec.DisplayName + " switched from ShenmueVR to the standalone flatscreen fix." :
             spec.DisplayName + " standalone widescreen and adaptive FPS fix installed.");
     }
 
