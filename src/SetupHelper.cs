@@ -369,8 +369,8 @@ internal static class SetupHelper {
     }
 
     private static void EnsureGamesClosed() {
-        if (Process.GetProcessesByName("Shenmue").Length > 0 ||
-            Process.GetProcessesByName("Shenmue2").Length > 0 ||
+        if (Process.GetProcessesByName(Shenmue1.ProcessName).Length > 0 ||
+            Process.GetProcessesByName(Shenmue2.ProcessName).Length > 0 ||
             Process.GetProcessesByName("SMLaunch").Length > 0)
             throw new InvalidOperationException("Close Shenmue I, Shenmue II, and SMLaunch before continuing.");
     }
